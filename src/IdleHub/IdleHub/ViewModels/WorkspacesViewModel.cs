@@ -1,0 +1,3 @@
+namespace IdleHub.ViewModels;
+
+public sealed record SupportFeedbackCategoryOption(string Value, string DisplayName);

@@ -1,0 +1,6 @@
+using System.Net.Http;
+
+namespace IdleHub.Services.Auth;
+
+public sealed record CreateOrderRequestDto(
+    string PlanCode);

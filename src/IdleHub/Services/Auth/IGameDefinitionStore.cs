@@ -1,0 +1,9 @@
+using IdleHub.Models;
+
+namespace IdleHub.Services;
+
+public interface IGameDefinitionStore
+{
+    IReadOnlyList<GameDefinition> LoadGames();
+    void SaveGames(IEnumerable<GameDefinition> games);
+}

@@ -1,0 +1,6 @@
+namespace IdleHub.Services;
+
+public interface IOutboxTrackingStore
+{
+    void AcceptExternalState();
+}

@@ -1,0 +1,7 @@
+namespace IdleHub.Services;
+
+public interface IStartupRegistrationService
+{
+    bool IsEnabled();
+    void SetEnabled(bool enabled);
+}

@@ -1,0 +1,8 @@
+namespace IdleHub.Services;
+
+public enum ClaimPromptOutcome
+{
+    Cancelled,
+    LinkToAccount,
+    StartEmpty
+}

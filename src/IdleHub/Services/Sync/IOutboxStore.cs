@@ -1,0 +1,7 @@
+namespace IdleHub.Services.Sync;
+
+public interface IOutboxStore
+{
+    IReadOnlyList<OutboxOperation> Load();
+    void Save(IEnumerable<OutboxOperation> operations);
+}

@@ -1,0 +1,8 @@
+namespace IdleHub.Services.Sync;
+
+public interface ISyncStateStore
+{
+    SyncState Load();
+
+    void Save(SyncState state);
+}

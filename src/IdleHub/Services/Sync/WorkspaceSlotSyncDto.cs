@@ -1,0 +1,5 @@
+namespace IdleHub.Services.Sync;
+
+public sealed record WorkspaceSlotSyncDto(
+    int SlotNumber,
+    Guid? AccountId);

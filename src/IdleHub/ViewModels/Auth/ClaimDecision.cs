@@ -1,0 +1,7 @@
+namespace IdleHub.ViewModels.Auth;
+
+public enum ClaimDecision
+{
+    LinkToAccount,
+    StartEmpty
+}

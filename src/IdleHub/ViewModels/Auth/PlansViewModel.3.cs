@@ -1,0 +1,7 @@
+namespace IdleHub.ViewModels.Auth;
+
+public enum PlansWindowMode
+{
+    Normal,
+    Paywall
+}
