@@ -146,7 +146,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public bool IsWorkspacesSection => SelectedSection == WorkspaceSection.Workspaces;
 
     public bool IsGamesSection => SelectedSection is
-        WorkspaceSection.All or WorkspaceSection.Recent or WorkspaceSection.Favorites;
+        WorkspaceSection.Games or WorkspaceSection.Recent or WorkspaceSection.Favorites;
 
     public bool IsSettingsSection => SelectedSection == WorkspaceSection.Settings;
 
@@ -394,6 +394,15 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     [RelayCommand]
     private void ShowSettings() => SelectedSection = WorkspaceSection.Settings;
+
+    [RelayCommand]
+    private void ShowGames() => SelectedSection = WorkspaceSection.Games;
+
+    [RelayCommand]
+    private void ShowFavorites() => SelectedSection = WorkspaceSection.Favorites;
+
+    [RelayCommand]
+    private void ShowRecent() => SelectedSection = WorkspaceSection.Recent;
 
     public string SidebarToggleGlyph => IsSidebarCollapsed ? "›" : "‹";
 
@@ -1249,6 +1258,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         OnPropertyChanged(nameof(IsWorkspacesSection));
         OnPropertyChanged(nameof(IsGamesSection));
         OnPropertyChanged(nameof(IsSettingsSection));
+        if (IsGamesSection)
+            Games.Section = value;
         if (value is WorkspaceSection.Recent)
             RefreshRecentGames();
     }

@@ -93,7 +93,7 @@ public sealed class OutboxTrackingAccountProfileStore : IAccountProfileStore, IO
         }
     }
 
-    public Task<(bool Success, string Message)> TryDeleteProfileDataAsync(
+    public Task<(bool Success, string? ErrorMessage)> TryDeleteProfileDataAsync(
         string profileId) => _inner.TryDeleteProfileDataAsync(profileId);
 
     public void PruneOrphanedProfiles(IEnumerable<string> activeProfileIds) =>

@@ -60,14 +60,14 @@ public sealed class JsonAccountProfileStore : IAccountProfileStore
         AtomicFileWriter.WriteAllText(_pathProvider.AccountsFilePath, json);
     }
 
-    public async Task<(bool Removed, string? Error)> TryDeleteProfileDataAsync(string? profileId)
+    public async Task<(bool Success, string? ErrorMessage)> TryDeleteProfileDataAsync(string? profileId)
     {
         string profilePath;
         try
         {
             var root = Path.GetFullPath(_pathProvider.ProfilesPath)
                 .TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            profilePath = Path.GetFullPath(_pathProvider.GetProfilePath(profileId, ensureExists: false));
+            profilePath = Path.GetFullPath(_pathProvider.GetProfilePath(profileId, create: false));
             if (!profilePath.StartsWith(root, StringComparison.OrdinalIgnoreCase))
             {
                 return (false, "A pasta do perfil esta fora do diretorio esperado.");
@@ -221,8 +221,8 @@ public sealed class JsonAccountProfileStore : IAccountProfileStore
 
         try
         {
-            var oldPath = _pathProvider.GetProfilePath(oldId.Trim(), ensureExists: false);
-            var newPath = _pathProvider.GetProfilePath(newId, ensureExists: false);
+            var oldPath = _pathProvider.GetProfilePath(oldId.Trim(), create: false);
+            var newPath = _pathProvider.GetProfilePath(newId, create: false);
             if (Directory.Exists(oldPath) && !Directory.Exists(newPath))
             {
                 Directory.Move(oldPath, newPath);

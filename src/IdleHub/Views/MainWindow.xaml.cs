@@ -550,7 +550,7 @@ public partial class MainWindow : Window
         }
 
         CloseBehavior behavior = ViewModel.Settings.CloseBehavior;
-        if (behavior == CloseBehavior.AskEveryTime)
+        if (behavior == CloseBehavior.Ask)
         {
             var dialog = new CloseBehaviorDialog
             {

@@ -110,11 +110,11 @@ public sealed partial class LoginViewModel : ObservableObject, IDisposable
             LoginAttemptResult result;
             if (_pendingGoogleAttemptToken is not null)
             {
-                result = await _authSession.ExchangeGoogleLoginAsync(_pendingGoogleAttemptToken, forceTakeover: true);
+                result = await _authSession.ExchangeGoogleLoginAsync(_pendingGoogleAttemptToken, takeOverExistingSession: true);
             }
             else
             {
-                result = await _authSession.LoginAsync(Email.Trim(), Password, forceTakeover: true);
+                result = await _authSession.LoginAsync(Email.Trim(), Password, takeOverExistingSession: true);
             }
 
             _pendingGoogleAttemptToken = null;

@@ -240,7 +240,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         if (_isSyncingTheme)
             return;
 
-        _themeService.ApplyTheme(value, persist: true);
+        _themeService.ApplyTheme(value, persistPreference: true);
     }
 
     partial void OnStartWithWindowsChanged(bool value)

@@ -9,10 +9,29 @@ public sealed class ApiConfiguration
 
     public ApiConfiguration(Infrastructure.AppPathProvider pathProvider)
     {
-        BaseUrl = ProductionBaseUrl;
+        BaseUrl = ReadDevSettings(pathProvider.DevSettingsFilePath)?.ApiBaseUrl is { Length: > 0 } devUrl
+            ? devUrl
+            : ProductionBaseUrl;
     }
 
     public string BaseUrl { get; }
+
+    private static DevSettings? ReadDevSettings(string path)
+    {
+        if (!System.IO.File.Exists(path))
+            return null;
+
+        try
+        {
+            return System.Text.Json.JsonSerializer.Deserialize<DevSettings>(
+                System.IO.File.ReadAllText(path),
+                new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+        }
+        catch (System.Text.Json.JsonException)
+        {
+            return null;
+        }
+    }
 
     private sealed class DevSettings
     {
