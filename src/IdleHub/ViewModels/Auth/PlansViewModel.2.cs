@@ -37,6 +37,8 @@ public sealed partial class PlansViewModel : ObservableObject
 
     public bool IsSandboxPurchaseAvailable => false;
 
+    public bool CanCancelSubscription => CancellableSubscriptionId.HasValue;
+
     [RelayCommand]
     private async Task LoadAsync()
     {
