@@ -107,3 +107,25 @@ public sealed class TestDevice
         return email;
     }
 }
+
+/// <summary>One user's local library as MainWindowViewModel joins it: the outbox-tracking stores over the JSON stores.</summary>
+public sealed class UserLibrary
+{
+    public UserLibrary(string root, Guid? userId = null)
+    {
+        Paths = new IdleHub.Infrastructure.AppPathProvider(root, userId);
+        Outbox = new JsonOutboxStore(Paths);
+        Accounts = new IdleHub.Services.OutboxTrackingAccountProfileStore(new IdleHub.Services.JsonAccountProfileStore(Paths), Outbox, () => Mutations++);
+        Groups = new IdleHub.Services.OutboxTrackingAccountGroupStore(new IdleHub.Services.JsonAccountGroupStore(Paths), Outbox, () => Mutations++);
+        Games = new IdleHub.Services.OutboxTrackingGameDefinitionStore(new IdleHub.Services.JsonGameDefinitionStore(Paths), Outbox, () => Mutations++);
+        Workspaces = new IdleHub.Services.OutboxTrackingWorkspacePresetStore(new IdleHub.Services.JsonWorkspacePresetStore(Paths), Outbox, () => Mutations++);
+    }
+
+    public IdleHub.Infrastructure.AppPathProvider Paths { get; }
+    public JsonOutboxStore Outbox { get; }
+    public IdleHub.Services.OutboxTrackingAccountProfileStore Accounts { get; }
+    public IdleHub.Services.OutboxTrackingAccountGroupStore Groups { get; }
+    public IdleHub.Services.OutboxTrackingGameDefinitionStore Games { get; }
+    public IdleHub.Services.OutboxTrackingWorkspacePresetStore Workspaces { get; }
+    public int Mutations { get; private set; }
+}

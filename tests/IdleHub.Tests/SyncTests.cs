@@ -1,0 +1,147 @@
+using IdleHub.Infrastructure;
+using IdleHub.Models;
+using IdleHub.Services;
+using IdleHub.Services.Sync;
+
+namespace IdleHub.Tests;
+
+[Collection("backend")]
+public sealed class SyncTests(StubBackend backend)
+{
+    private const string Password = "senha-forte-1";
+
+    /// <summary>Provisions the user's dataset as App does on first sign-in, and builds SyncService like App.BuildSyncService.</summary>
+    private static (UserLibrary Library, SyncService Sync) Open(TestDevice device)
+    {
+        var userId = device.Auth.CurrentUser!.Id;
+        Assert.True(new ClaimFlowCoordinator(new LegacyDatasetMigrationService(device.Paths))
+            .EnsureUserDatasetProvisioned(userId, () => ClaimPromptOutcome.StartEmpty, out _));
+        var paths = new AppPathProvider(device.Root, userId);
+        var sync = new SyncService(
+            device.Auth,
+            new JsonSyncStateStore(paths),
+            new JsonAccountGroupStore(paths),
+            new JsonAccountProfileStore(paths),
+            new JsonGameDefinitionStore(paths),
+            new JsonWorkspacePresetStore(paths),
+            new JsonOutboxStore(paths));
+        return (new UserLibrary(device.Root, userId), sync);
+    }
+
+    private static async Task SyncAsync(SyncService sync)
+    {
+        var result = await sync.SyncOnceAsync();
+        Assert.True(result.Status == SyncOnceStatus.Success, result.ErrorCode);
+    }
+
+    [Fact]
+    public async Task TwoDevicesOfOneUser_ConvergeOnCreatesDeletesAndTheNewerEdit()
+    {
+        var first = new TestDevice(backend.BaseUrl);
+        var email = await first.RegisterAsync(backend, Password);
+        var (firstLibrary, firstSync) = Open(first);
+
+        var group = AccountGroup.Create("Principais", 0);
+        firstLibrary.Groups.SaveGroups([group]);
+        var game = GameDefinition.Create("Idle Miner", "https://miner.example/play", "Mineração");
+        firstLibrary.Games.SaveGames([game]);
+        var account = AccountProfile.Create("Conta A", "https://miner.example/play");
+        account.GroupId = group.Id;
+        account.GameId = game.Id;
+        firstLibrary.Accounts.SaveAccounts([account]);
+        var workspace = WorkspacePreset.Create("Manhã", WorkspaceLayoutMode.Two, new() { [1] = account.Id }, 1);
+        firstLibrary.Workspaces.SaveWorkspaces([workspace]);
+        Assert.Equal(4, firstLibrary.Outbox.Load().Count);
+        await SyncAsync(firstSync);
+        Assert.Empty(firstLibrary.Outbox.Load());
+
+        var second = new TestDevice(backend.BaseUrl);
+        await second.LoginAsync(email, Password, takeOver: true);
+        var (secondLibrary, secondSync) = Open(second);
+        await SyncAsync(secondSync);
+        Assert.Equal("Principais", Assert.Single(secondLibrary.Groups.LoadGroups()).Name);
+        Assert.Equal(game.StartUrl, Assert.Single(secondLibrary.Games.LoadGames()).StartUrl);
+        // Every device keeps a default account of its own; the synced one stands beside it.
+        var synced = Assert.Single(secondLibrary.Accounts.LoadAccounts(), a => a.Id == account.Id);
+        Assert.Equal((group.Id, game.Id), (synced.GroupId, synced.GameId));
+        Assert.Equal(account.Id, Assert.Single(secondLibrary.Workspaces.LoadWorkspaces()).SlotAccountIds[1]);
+
+        // Both rename the group offline; the first device's edit is the newer one but reaches the server first.
+        var older = secondLibrary.Groups.LoadGroups().Single();
+        older.Name = "Antigo";
+        older.UpdatedAt = DateTimeOffset.UtcNow;
+        secondLibrary.Groups.SaveGroups([older]);
+        var newer = firstLibrary.Groups.LoadGroups().Single();
+        newer.Name = "Novo";
+        newer.UpdatedAt = older.UpdatedAt.AddSeconds(5);
+        firstLibrary.Groups.SaveGroups([newer]);
+        firstLibrary.Accounts.SaveAccounts([]);
+
+        await first.LoginAsync(email, Password, takeOver: true);
+        await SyncAsync(firstSync);
+        await second.LoginAsync(email, Password, takeOver: true);
+        await SyncAsync(secondSync);
+
+        Assert.Equal("Novo", secondLibrary.Groups.LoadGroups().Single().Name);
+        Assert.DoesNotContain(secondLibrary.Accounts.LoadAccounts(), a => a.Id == account.Id);
+    }
+
+    [Fact]
+    public async Task AnotherUser_SeesNoneOfTheFirstUsersData()
+    {
+        var owner = new TestDevice(backend.BaseUrl);
+        await owner.RegisterAsync(backend, Password);
+        var (ownerLibrary, ownerSync) = Open(owner);
+        ownerLibrary.Games.SaveGames([GameDefinition.Create("Cookie Clicker", "https://cookies.example/", "")]);
+        await SyncAsync(ownerSync);
+
+        var stranger = new TestDevice(backend.BaseUrl);
+        await stranger.RegisterAsync(backend, Password);
+        var (strangerLibrary, strangerSync) = Open(stranger);
+        await SyncAsync(strangerSync);
+        Assert.Empty(strangerLibrary.Games.LoadGames());
+    }
+
+    [Fact]
+    public async Task Coordinator_ReportsSyncedThenOfflinePendingWhileTheServerIsDown()
+    {
+        var ownBackend = new StubBackend();
+        await ownBackend.InitializeAsync();
+        var device = new TestDevice(ownBackend.BaseUrl);
+        await device.RegisterAsync(ownBackend, Password);
+        var (library, sync) = Open(device);
+
+        var statuses = new System.Collections.Concurrent.BlockingCollection<SyncStatusSnapshot>();
+        await using var coordinator = new SyncCoordinator(
+            _ => sync, userId => new JsonOutboxStore(new AppPathProvider(device.Root, userId)),
+            TimeSpan.FromMinutes(10), TimeSpan.FromMilliseconds(50));
+        coordinator.StatusChanged += (_, status) => statuses.Add(status);
+        coordinator.Start(device.Auth.CurrentUser!.Id);
+
+        var synced = WaitFor(statuses, SyncStatusKind.Synced);
+        Assert.NotNull(synced.LastSuccessfulSyncUtc);
+
+        await ownBackend.StopAsync();
+        library.Games.SaveGames([GameDefinition.Create("Offline Idle", "https://offline.example/", "")]);
+        library.Games.SaveGames([.. library.Games.LoadGames(), GameDefinition.Create("Outro", "https://outro.example/", "")]);
+        coordinator.RequestSync(SyncTrigger.Mutation);
+        coordinator.RequestSync(SyncTrigger.Mutation);
+
+        var offline = WaitFor(statuses, SyncStatusKind.OfflinePending);
+        Assert.Equal(2, offline.PendingCount);
+        Assert.Equal(synced.LastSuccessfulSyncUtc, offline.LastSuccessfulSyncUtc);
+        await ownBackend.DisposeAsync();
+    }
+
+    private static SyncStatusSnapshot WaitFor(System.Collections.Concurrent.BlockingCollection<SyncStatusSnapshot> statuses, SyncStatusKind kind)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        while (true)
+        {
+            var status = statuses.Take(timeout.Token);
+            Assert.NotEqual(SyncStatusKind.Error, status.Kind);
+            if (status.Kind == kind)
+                return status;
+        }
+    }
+}
