@@ -56,7 +56,7 @@ public sealed class HappyEyeballsConnector
             cancellationToken.ThrowIfCancellationRequested();
             if (next < addresses.Count)
             {
-                pending.Add(_connect(addresses[next++], port, attemptsCts.Token));
+                pending.Add(AttemptAsync(addresses[next++], port, attemptsCts.Token));
             }
 
             if (pending.Count == 0)
@@ -93,6 +93,10 @@ public sealed class HappyEyeballsConnector
 
         throw new AggregateException($"Could not connect to {host}:{port}.", errors);
     }
+
+    // A connector that throws before its first await still fails only its own attempt.
+    private async Task<Stream> AttemptAsync(IPAddress address, int port, CancellationToken cancellationToken) =>
+        await _connect(address, port, cancellationToken).ConfigureAwait(false);
 
     /// <summary>IPv6 first, then alternating families, keeping the resolver's order within each.</summary>
     internal static IReadOnlyList<IPAddress> Interleave(IReadOnlyList<IPAddress> addresses)
