@@ -51,7 +51,7 @@ public sealed class ThemeService
         {
             Source = ResolveEffectiveTheme(theme) == AppTheme.Light ? LightThemeUri : DarkThemeUri
         };
-        var current = dictionaries.FirstOrDefault(d => d.Source?.OriginalString.Contains("/Themes/") == true);
+        var current = dictionaries.FirstOrDefault(d => d.Source?.OriginalString.Contains("Themes/") == true);
         if (current is null)
             dictionaries.Add(replacement);
         else
