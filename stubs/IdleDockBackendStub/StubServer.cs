@@ -370,8 +370,7 @@ public static class StubServer
 
         public List<User> Users { get; } = [];
         public List<Device> Devices { get; } = [];
-        public Dictionary<string, Device> AccessTokens { get; } = [];
-        public Dictionary<string, DateTime> AccessTokenExpiry { get; } = [];
+        public Dictionary<string, (Device Device, DateTime ExpiresAtUtc)> AccessTokens { get; } = [];
         public Dictionary<string, RefreshToken> RefreshTokens { get; } = [];
         public Dictionary<string, GoogleAttempt> GoogleAttempts { get; } = [];
         public List<Order> Orders { get; } = [];
@@ -406,13 +405,15 @@ public static class StubServer
             return records;
         }
 
+        public int MaxDevices(User user) => ActiveSubscription(user)?.Plan.MaxActiveDevices ?? DevicesWithoutPlan;
+
         public Subscription? ActiveSubscription(User user) =>
             Subscriptions.Where(s => s.User == user && s.IsActive).OrderByDescending(s => s.End).FirstOrDefault();
 
         public object Entitlement(User user)
         {
             var subscription = ActiveSubscription(user);
-            var max = subscription?.Plan.MaxActiveDevices ?? DevicesWithoutPlan;
+            var max = MaxDevices(user);
             var active = Devices.Count(d => d.User == user && d.IsActive);
             return new
             {
@@ -434,9 +435,8 @@ public static class StubServer
             var (session, errorCode) = SignIn(user, identifier, name, platform, takeOver);
             if (session is not null) return Results.Ok(session);
 
-            var max = ActiveSubscription(user)?.Plan.MaxActiveDevices ?? DevicesWithoutPlan;
             var current = Devices.Count(d => d.User == user && d.IsActive);
-            return Results.Json(new { code = errorCode, message = errorCode, currentActiveDevices = current, maxActiveDevices = max },
+            return Results.Json(new { code = errorCode, message = errorCode, currentActiveDevices = current, maxActiveDevices = MaxDevices(user) },
                 statusCode: (int)HttpStatusCode.Conflict);
         }
 
@@ -445,8 +445,7 @@ public static class StubServer
         {
             var device = Devices.FirstOrDefault(d => d.User == user && d.Identifier == identifier);
             var others = Devices.Where(d => d.User == user && d.IsActive && d != device).ToList();
-            var max = ActiveSubscription(user)?.Plan.MaxActiveDevices ?? DevicesWithoutPlan;
-            if (others.Count >= max)
+            if (others.Count >= MaxDevices(user))
             {
                 if (!takeOver) return (null, "DEVICE_LIMIT_REACHED");
                 foreach (var other in others)
@@ -470,22 +469,22 @@ public static class StubServer
         {
             var access = NewToken();
             var refresh = NewToken();
-            AccessTokens[access] = device;
-            AccessTokenExpiry[access] = DateTime.UtcNow.Add(AccessTokenLifetime);
+            var expiresAtUtc = DateTime.UtcNow.Add(AccessTokenLifetime);
+            AccessTokens[access] = (device, expiresAtUtc);
             RefreshTokens[refresh] = new RefreshToken { Device = device };
-            return new Session(access, AccessTokenExpiry[access], refresh, Entitlement(device.User));
+            return new Session(access, expiresAtUtc, refresh, Entitlement(device.User));
         }
 
         public void EndDeviceSession(Device device, bool logout)
         {
             device.IsActive = false;
+            if (!logout)
+                return;
+
             foreach (var token in RefreshTokens.Values.Where(t => t.Device == device))
-                token.Revoked |= logout;
-            if (logout)
-            {
-                foreach (var access in AccessTokens.Where(pair => pair.Value == device).Select(pair => pair.Key).ToList())
-                    AccessTokens.Remove(access);
-            }
+                token.Revoked = true;
+            foreach (var access in AccessTokens.Where(pair => pair.Value.Device == device).Select(pair => pair.Key).ToList())
+                AccessTokens.Remove(access);
         }
 
         /// <summary>Runs <paramref name="handler"/> for the device behind the bearer token, under the state lock.</summary>
@@ -495,8 +494,9 @@ public static class StubServer
             {
                 var header = context.Request.Headers.Authorization.ToString();
                 var token = header.StartsWith("Bearer ", StringComparison.Ordinal) ? header["Bearer ".Length..] : null;
-                if (token is null || !AccessTokens.TryGetValue(token, out var device) || DateTime.UtcNow > AccessTokenExpiry[token])
+                if (token is null || !AccessTokens.TryGetValue(token, out var access) || DateTime.UtcNow > access.ExpiresAtUtc)
                     return Error(HttpStatusCode.Unauthorized, "SESSION_INVALID");
+                var device = access.Device;
                 if (!device.IsActive) return Error(HttpStatusCode.Unauthorized, "DEVICE_SESSION_REVOKED");
 
                 device.LastSeenAtUtc = DateTime.UtcNow;
