@@ -92,6 +92,13 @@ public sealed class LibraryTests
         Assert.Equal("Cookie Clicker", Assert.Single(games.VisibleGames).Name);
         Assert.True(new JsonGameDefinitionStore(library.Paths).LoadGames().Single(g => g.Name == "Cookie Clicker").IsFavorite);
 
+        games.Section = WorkspaceSection.Recent;
+        games.SetRecent(games.Games.Select(g => g.Id).Reverse());
+        games.SearchText = "idle";
+        Assert.Equal("Idle Miner", Assert.Single(games.VisibleGames).Name);
+        games.SearchText = string.Empty;
+        games.Section = WorkspaceSection.Favorites;
+
         games.RemoveCard(games.VisibleGames[0]);
         Assert.True(games.IsEmpty);
         Assert.Equal("Você ainda não adicionou favoritos.", games.EmptyMessage);

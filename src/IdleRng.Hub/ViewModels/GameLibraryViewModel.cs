@@ -13,6 +13,7 @@ public sealed partial class GameLibraryViewModel : ObservableObject
 {
     private readonly IGameDefinitionStore _store;
     private readonly List<GameDefinition> _games = [];
+    private List<string> _recentGameIds = [];
 
     public ObservableCollection<GameCardViewModel> VisibleGames { get; } = [];
 
@@ -126,7 +127,7 @@ public sealed partial class GameLibraryViewModel : ObservableObject
         IEnumerable<GameDefinition> source = Section switch
         {
             WorkspaceSection.Favorites => _games.Where(game => game.IsFavorite),
-            WorkspaceSection.Recent => _games.Where(_ => false),
+            WorkspaceSection.Recent => _recentGameIds.Select(Find).OfType<GameDefinition>(),
             _ => _games,
         };
 
@@ -151,24 +152,11 @@ public sealed partial class GameLibraryViewModel : ObservableObject
 
     public void SetRecent(IEnumerable<string> gameIds)
     {
-        var ids = gameIds.ToList();
-        if (Section != WorkspaceSection.Recent)
+        _recentGameIds = gameIds.ToList();
+        if (Section == WorkspaceSection.Recent)
         {
-            return;
+            Refresh();
         }
-
-        VisibleGames.Clear();
-        foreach (var id in ids)
-        {
-            var game = _games.FirstOrDefault(candidate => candidate.Id == id);
-            if (game is not null)
-            {
-                AddCard(game);
-            }
-        }
-
-        OnPropertyChanged(nameof(IsEmpty));
-        OnPropertyChanged(nameof(HasSearchResults));
     }
 
     private void AddCard(GameDefinition game)
