@@ -67,8 +67,14 @@ public partial class App : Application
 
     private async Task ProceedAfterAuthenticationAsync()
     {
-        if (_authSession!.CurrentUser is not null &&
-            _authSession.CurrentEntitlement is not { CanUseApplication: true })
+        if (_authSession!.CurrentUser is null)
+        {
+            // Verified or signed in without a session (device limit, profile call failed).
+            ShowLoginWindow(AuthErrorMessages.For(_authSession.LastError ?? "NOT_AUTHENTICATED"));
+            return;
+        }
+
+        if (_authSession.CurrentEntitlement is not { CanUseApplication: true })
         {
             ShowPaywall();
             return;

@@ -1,6 +1,8 @@
 using System.Net.Http;
 using IdleHub.Services.Auth;
 using IdleHub.ViewModels.Auth;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 
 namespace IdleHub.Tests;
 
@@ -78,6 +80,8 @@ public sealed class AuthTests(StubBackend backend)
     {
         var device = new TestDevice(backend.BaseUrl);
         var email = TestDevice.NewEmail();
+        var registering = new TestDevice(backend.BaseUrl);
+        await registering.Auth.RegisterAsync(email, Password, Password);
         var start = await device.Auth.StartGoogleLoginAsync();
         var token = start.Data!.AttemptToken;
         Assert.Equal("Pending", (await device.Auth.PollGoogleLoginAsync(token)).Data!.Status);
@@ -93,6 +97,10 @@ public sealed class AuthTests(StubBackend backend)
         Assert.True(session.Success);
         Assert.Equal(email, device.Auth.CurrentUser!.Email);
         Assert.False((await device.Auth.ExchangeGoogleLoginAsync(token)).Success);
+
+        // Google confirmed the address meanwhile: the e-mail code still verifies, but the device limit signs nobody in.
+        Assert.True((await registering.Auth.VerifyEmailAsync(email, await backend.LatestCodeAsync(email))).Success);
+        Assert.Equal((null, "DEVICE_LIMIT_REACHED"), (registering.Auth.CurrentUser, registering.Auth.LastError));
     }
 
     [Fact]
@@ -106,10 +114,17 @@ public sealed class AuthTests(StubBackend backend)
         restarted.Auth.StopHeartbeat();
         Assert.Equal(first.Auth.CurrentUser, restarted.Auth.CurrentUser);
 
-        var offline = new TestDevice(StubBackend.UnusedBaseUrl(), first.Tokens);
-        Assert.False(await offline.Auth.TryRestoreSessionAsync());
-        Assert.Equal("NETWORK_ERROR", offline.Auth.LastError);
-        Assert.NotNull(first.Tokens.Load());
+        // A gateway's HTML error page is no answer from the server either.
+        await using var gateway = WebApplication.Create(["--urls", "http://127.0.0.1:0"]);
+        gateway.MapFallback(() => Results.Content("<html><body>502 Bad Gateway</body></html>", "text/html", statusCode: 502));
+        await gateway.StartAsync();
+        foreach (var unreachable in new[] { StubBackend.UnusedBaseUrl(), gateway.Urls.First() })
+        {
+            var offline = new TestDevice(unreachable, first.Tokens);
+            Assert.False(await offline.Auth.TryRestoreSessionAsync());
+            Assert.Equal("NETWORK_ERROR", offline.Auth.LastError);
+            Assert.NotNull(first.Tokens.Load());
+        }
 
         await restarted.Auth.LogoutAsync();
         Assert.Null(first.Tokens.Load());

@@ -176,6 +176,7 @@ public sealed class UpdateService : IUpdateService, IDisposable
 
     private static void LogLaunchFailure(Exception ex, string installerFilePath)
     {
+        Trace.WriteLine(FormatLaunchFailureLogLine(ex, installerFilePath));
     }
 
     /// <summary>Log line format for update-installer launch failures.</summary>

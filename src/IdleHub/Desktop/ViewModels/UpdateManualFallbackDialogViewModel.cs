@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using IdleHub.Services.Update;
 
 namespace IdleHub.ViewModels;
 
@@ -29,8 +30,9 @@ public sealed partial class UpdateManualFallbackDialogViewModel : ObservableObje
             ErrorMessage = string.Empty;
             DismissRequested?.Invoke(this, EventArgs.Empty);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Trace.WriteLine(UpdateService.FormatBrowserLaunchFailureLogLine(ex));
             ErrorMessage = "Não foi possível abrir o navegador. Acesse downloads.example para baixar a atualização.";
         }
     }

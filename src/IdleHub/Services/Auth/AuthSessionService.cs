@@ -29,6 +29,8 @@ public sealed class AuthSessionService : ISyncAuthenticatedClient
     // fire after the replacement. Each schedule/cancel bumps the generation, so the
     // callback can tell it fired for a timer that is no longer current.
     private long _deadlineGeneration;
+    // A timer's due time is limited to about 49.7 days: a later end is reached in steps.
+    private static readonly TimeSpan MaxDeadlineTimerDue = TimeSpan.FromDays(30);
 
     // Current-app-session heartbeat: detects device-slot removal / deactivation while
     // a session is active but no authenticated request is being made. Offline sessions
@@ -271,6 +273,15 @@ public sealed class AuthSessionService : ISyncAuthenticatedClient
                 }
                 await RefreshEntitlementAsync(cancellationToken);
             }
+            else
+            {
+                LastError = me.ErrorCode;
+            }
+        }
+        else if (result.Success)
+        {
+            // Verified, but not signed in (e.g. DEVICE_LIMIT_REACHED): the caller reports why.
+            LastError = result.Data?.AutoLoginErrorCode;
         }
 
         return result;
@@ -332,6 +343,10 @@ public sealed class AuthSessionService : ISyncAuthenticatedClient
         {
             CurrentUser = me.Data;
             EnsureHeartbeatStarted();
+        }
+        else
+        {
+            LastError = me.ErrorCode;
         }
 
         if (me.Success && result.Data!.Entitlement != null)
@@ -551,6 +566,7 @@ public sealed class AuthSessionService : ISyncAuthenticatedClient
         _accessTokenExpiresAtUtc = null;
         CurrentUser = null;
         CurrentEntitlement = null;
+        IsOfflineSession = false;
         _knownEntitlementEndUtc = null;
         CancelDeadlineTimer();
         StopHeartbeat();
@@ -730,6 +746,10 @@ public sealed class AuthSessionService : ISyncAuthenticatedClient
             {
                 due = TimeSpan.Zero;
             }
+            if (due > MaxDeadlineTimerDue)
+            {
+                due = MaxDeadlineTimerDue;
+            }
             _deadlineTimer = _timeProvider.CreateTimer(
                 OnDeadlineTimerFired, generation, due, Timeout.InfiniteTimeSpan);
         }
@@ -755,6 +775,13 @@ public sealed class AuthSessionService : ISyncAuthenticatedClient
         {
             if (state is not long generation || generation != _deadlineGeneration)
             {
+                return;
+            }
+            TimeSpan remaining = _scheduledDeadlineEndUtc!.Value - _timeProvider.GetUtcNow().UtcDateTime;
+            if (remaining > TimeSpan.Zero)
+            {
+                // Fired at the cap while the end is still ahead: re-arm the same timer.
+                _deadlineTimer?.Change(remaining < MaxDeadlineTimerDue ? remaining : MaxDeadlineTimerDue, Timeout.InfiniteTimeSpan);
                 return;
             }
         }

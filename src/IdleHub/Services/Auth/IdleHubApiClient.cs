@@ -200,7 +200,10 @@ internal sealed class ApiTransport
         }
 
         var error = TryDeserialize<ApiErrorDto>(text);
-        var code = string.IsNullOrEmpty(error?.Code) ? $"HTTP_{(int)status}" : error.Code;
+        // A gateway's own error page (5xx without an ApiErrorDto) means the server was not reached.
+        var code = string.IsNullOrEmpty(error?.Code)
+            ? (int)status >= 500 ? NetworkError : $"HTTP_{(int)status}"
+            : error.Code;
         return (ApiResult<T>.Fail(code), text);
     }
 
