@@ -1,7 +1,7 @@
 // STAND-IN for the IdleDock backend: not the real server. A small ASP.NET Core program that keeps
 // its state in memory and answers the routes that IdleHubApiClient and SyncApiClient call
-// (shared/api.md): accounts, sign-in, a Google sign-in stand-in, devices, billing (answers
-// unpaid: only a test's own sandbox-approve call marks an order paid), support and sync.
+// (listed in README.md): accounts, sign-in, a Google sign-in stand-in, devices, billing (answers
+// unpaid: orders stay pending), support and sync.
 // Verification codes are "sent" to the console and to GET /stub/mailbox/{email}.
 using System.Net;
 using System.Security.Cryptography;
@@ -151,7 +151,6 @@ public static class StubServer
             if (!SupportCategories.Contains(body.Category)) return Error(HttpStatusCode.BadRequest, "SUPPORT_INVALID_CATEGORY");
             if (string.IsNullOrWhiteSpace(body.Message) || body.Message.Length > 4000) return Error(HttpStatusCode.BadRequest, "SUPPORT_INVALID_MESSAGE");
 
-            state.Feedback.Add((caller.User.Email, body.Name.Trim(), body.Category!, body.Message));
             Console.WriteLine($"[stub support] {caller.User.Email} ({body.Category}): {body.Message}");
             return Results.NoContent();
         }));
@@ -264,26 +263,6 @@ public static class StubServer
             "<!doctype html><html lang=\"pt-BR\"><body><h1>Pix (stand-in)</h1><p>Pagamento de teste: este pedido continua pendente.</p></body></html>",
             "text/html"));
 
-        app.MapPost("/api/orders/{id:guid}/sandbox-approve", (HttpContext context, Guid id) => state.Authorized(context, caller =>
-        {
-            var order = state.Orders.FirstOrDefault(o => o.Id == id && o.User == caller.User);
-            if (order is null) return Error(HttpStatusCode.NotFound, "ORDER_NOT_FOUND");
-            if (order.Status != "Pending") return Error(HttpStatusCode.Conflict, "ORDER_NOT_PENDING");
-
-            var now = DateTime.UtcNow;
-            var subscription = new Subscription
-            {
-                User = caller.User, Plan = order.Plan, Start = now, OrderId = order.Id,
-                End = order.Plan.Interval == "Year" ? now.AddYears(order.Plan.IntervalCount) : now.AddMonths(order.Plan.IntervalCount)
-            };
-            state.Subscriptions.Add(subscription);
-            order.Status = "Paid";
-            order.PaidAtUtc = now;
-            order.UpdatedAtUtc = now;
-            order.SubscriptionId = subscription.Id;
-            return Results.NoContent();
-        }));
-
         app.MapGet("/api/subscriptions", (HttpContext context) => state.Authorized(context, caller =>
             Results.Ok(state.Subscriptions.Where(s => s.User == caller.User).Select(s => s.ToDto()).ToList())));
 
@@ -324,8 +303,7 @@ public static class StubServer
                     .Where(item => sinceUtc is null || ChangedAt(item) > sinceUtc)
                     .OrderBy(ChangedAt)
                     .ToList();
-                var cursor = items.Count > 0 ? ChangedAt(items[^1]) : sinceUtc ?? state.NextStamp();
-                return Results.Ok(new { items, cursorUtc = cursor });
+                return Results.Ok(new { items, cursorUtc = state.NextStamp() });
             }));
 
             app.MapPut($"/api/sync/{resource}/{{id:guid}}", (HttpContext context, Guid id, JsonObject body) => state.Authorized(context, caller =>
@@ -376,7 +354,6 @@ public static class StubServer
         public List<Order> Orders { get; } = [];
         public List<Subscription> Subscriptions { get; } = [];
         public List<(string To, string Code, DateTime SentAtUtc)> Mailbox { get; } = [];
-        public List<(string Email, string Name, string Category, string Message)> Feedback { get; } = [];
         private Dictionary<(Guid, string), Dictionary<Guid, JsonObject>> Sync { get; } = [];
 
         public User? FindUser(string? email) =>
