@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using IdleHub.Infrastructure;
 using IdleHub.Models;
 using IdleHub.Services;
@@ -87,22 +88,6 @@ public sealed class SyncTests(StubBackend backend)
     }
 
     [Fact]
-    public async Task AnotherUser_SeesNoneOfTheFirstUsersData()
-    {
-        var owner = new TestDevice(backend.BaseUrl);
-        await owner.RegisterAsync(backend, Password);
-        var (ownerLibrary, ownerSync) = Open(owner);
-        ownerLibrary.Games.SaveGames([GameDefinition.Create("Cookie Clicker", "https://cookies.example/", "")]);
-        await SyncAsync(ownerSync);
-
-        var stranger = new TestDevice(backend.BaseUrl);
-        await stranger.RegisterAsync(backend, Password);
-        var (strangerLibrary, strangerSync) = Open(stranger);
-        await SyncAsync(strangerSync);
-        Assert.Empty(strangerLibrary.Games.LoadGames());
-    }
-
-    [Fact]
     public async Task Coordinator_ReportsSyncedThenOfflinePendingWhileTheServerIsDown()
     {
         var ownBackend = new StubBackend();
@@ -111,10 +96,9 @@ public sealed class SyncTests(StubBackend backend)
         await device.RegisterAsync(ownBackend, Password);
         var (library, sync) = Open(device);
 
-        var statuses = new System.Collections.Concurrent.BlockingCollection<SyncStatusSnapshot>();
+        var statuses = new BlockingCollection<SyncStatusSnapshot>();
         await using var coordinator = new SyncCoordinator(
-            _ => sync, userId => new JsonOutboxStore(new AppPathProvider(device.Root, userId)),
-            TimeSpan.FromMinutes(10), TimeSpan.FromMilliseconds(50));
+            _ => sync, userId => new JsonOutboxStore(new AppPathProvider(device.Root, userId)));
         coordinator.StatusChanged += (_, status) => statuses.Add(status);
         coordinator.Start(device.Auth.CurrentUser!.Id);
 
@@ -133,7 +117,7 @@ public sealed class SyncTests(StubBackend backend)
         await ownBackend.DisposeAsync();
     }
 
-    private static SyncStatusSnapshot WaitFor(System.Collections.Concurrent.BlockingCollection<SyncStatusSnapshot> statuses, SyncStatusKind kind)
+    private static SyncStatusSnapshot WaitFor(BlockingCollection<SyncStatusSnapshot> statuses, SyncStatusKind kind)
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         while (true)

@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using IdleDock.BackendStub;
 using IdleHub.Infrastructure;
+using IdleHub.Services;
 using IdleHub.Services.Auth;
 using IdleHub.Services.Sync;
 using Microsoft.AspNetCore.Builder;
@@ -113,19 +114,19 @@ public sealed class UserLibrary
 {
     public UserLibrary(string root, Guid? userId = null)
     {
-        Paths = new IdleHub.Infrastructure.AppPathProvider(root, userId);
+        Paths = new AppPathProvider(root, userId);
         Outbox = new JsonOutboxStore(Paths);
-        Accounts = new IdleHub.Services.OutboxTrackingAccountProfileStore(new IdleHub.Services.JsonAccountProfileStore(Paths), Outbox, () => Mutations++);
-        Groups = new IdleHub.Services.OutboxTrackingAccountGroupStore(new IdleHub.Services.JsonAccountGroupStore(Paths), Outbox, () => Mutations++);
-        Games = new IdleHub.Services.OutboxTrackingGameDefinitionStore(new IdleHub.Services.JsonGameDefinitionStore(Paths), Outbox, () => Mutations++);
-        Workspaces = new IdleHub.Services.OutboxTrackingWorkspacePresetStore(new IdleHub.Services.JsonWorkspacePresetStore(Paths), Outbox, () => Mutations++);
+        Accounts = new OutboxTrackingAccountProfileStore(new JsonAccountProfileStore(Paths), Outbox, () => Mutations++);
+        Groups = new OutboxTrackingAccountGroupStore(new JsonAccountGroupStore(Paths), Outbox, () => Mutations++);
+        Games = new OutboxTrackingGameDefinitionStore(new JsonGameDefinitionStore(Paths), Outbox, () => Mutations++);
+        Workspaces = new OutboxTrackingWorkspacePresetStore(new JsonWorkspacePresetStore(Paths), Outbox, () => Mutations++);
     }
 
-    public IdleHub.Infrastructure.AppPathProvider Paths { get; }
+    public AppPathProvider Paths { get; }
     public JsonOutboxStore Outbox { get; }
-    public IdleHub.Services.OutboxTrackingAccountProfileStore Accounts { get; }
-    public IdleHub.Services.OutboxTrackingAccountGroupStore Groups { get; }
-    public IdleHub.Services.OutboxTrackingGameDefinitionStore Games { get; }
-    public IdleHub.Services.OutboxTrackingWorkspacePresetStore Workspaces { get; }
+    public OutboxTrackingAccountProfileStore Accounts { get; }
+    public OutboxTrackingAccountGroupStore Groups { get; }
+    public OutboxTrackingGameDefinitionStore Games { get; }
+    public OutboxTrackingWorkspacePresetStore Workspaces { get; }
     public int Mutations { get; private set; }
 }

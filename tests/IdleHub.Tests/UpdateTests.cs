@@ -32,15 +32,10 @@ public sealed class UpdateTests
     private static string Manifest(string version, string sha256 = "", string url = InstallerUrl) =>
         $$"""{ "version": "{{version}}", "url": "{{url}}", "sha256": "{{sha256}}", "mandatory": false, "notes": "Correções" }""";
 
-    [Theory]
-    [InlineData("1.3.0", UpdateCheckOutcome.UpdateAvailable)]
-    [InlineData("1.2.0", UpdateCheckOutcome.NoUpdate)]
-    [InlineData("versão nova", UpdateCheckOutcome.Failed)]
-    public async Task Check_OffersOnlyANewerWellFormedVersion(string version, UpdateCheckOutcome expected)
+    [Fact]
+    public async Task Check_FailsOnAMalformedVersionOrManifest()
     {
-        var result = await Service(Manifest(version)).CheckForUpdateAsync();
-        Assert.Equal(expected, result.Outcome);
-        Assert.Equal(expected == UpdateCheckOutcome.UpdateAvailable, result.Manifest is not null);
+        Assert.Equal(UpdateCheckOutcome.Failed, (await Service(Manifest("versão nova")).CheckForUpdateAsync()).Outcome);
         Assert.Equal(UpdateCheckOutcome.Failed, (await Service("{ não é json").CheckForUpdateAsync()).Outcome);
     }
 

@@ -17,11 +17,10 @@ namespace IdleHub.Services.Update;
 /// </summary>
 public sealed class HappyEyeballsConnector
 {
-    public static readonly TimeSpan DefaultAttemptDelay = TimeSpan.FromMilliseconds(250);
+    private static readonly TimeSpan AttemptDelay = TimeSpan.FromMilliseconds(250);
 
     private readonly HappyEyeballsDnsResolver _resolve;
     private readonly HappyEyeballsAddressConnector _connect;
-    private readonly TimeSpan _attemptDelay;
 
     public HappyEyeballsConnector()
         : this(ResolveAsync, ConnectSocketAsync)
@@ -30,12 +29,10 @@ public sealed class HappyEyeballsConnector
 
     public HappyEyeballsConnector(
         HappyEyeballsDnsResolver resolver,
-        HappyEyeballsAddressConnector connector,
-        TimeSpan? attemptDelay = null)
+        HappyEyeballsAddressConnector connector)
     {
         _resolve = resolver;
         _connect = connector;
-        _attemptDelay = attemptDelay ?? DefaultAttemptDelay;
     }
 
     public async ValueTask<Stream> ConnectAsync(string host, int port, CancellationToken cancellationToken)
@@ -64,7 +61,7 @@ public sealed class HappyEyeballsConnector
                 break;
             }
 
-            var delay = next < addresses.Count ? Task.Delay(_attemptDelay, cancellationToken) : null;
+            var delay = next < addresses.Count ? Task.Delay(AttemptDelay, cancellationToken) : null;
             var completed = await Task.WhenAny(delay is null ? pending : pending.Append(delay)).ConfigureAwait(false);
             if (completed == delay)
             {

@@ -7,13 +7,11 @@ namespace IdleHub.Services.Sync;
 /// </summary>
 public sealed class SyncCoordinator : ISyncCoordinator
 {
-    public static readonly TimeSpan DefaultPeriod = TimeSpan.FromMinutes(2);
-    public static readonly TimeSpan DefaultMutationDelay = TimeSpan.FromSeconds(2);
+    private static readonly TimeSpan Period = TimeSpan.FromMinutes(2);
+    private static readonly TimeSpan MutationDelay = TimeSpan.FromSeconds(2);
 
     private readonly Func<Guid, SyncService> _syncServiceFactory;
     private readonly Func<Guid, JsonOutboxStore> _outboxFactory;
-    private readonly TimeSpan _period;
-    private readonly TimeSpan _mutationDelay;
     private readonly object _gate = new();
 
     private SynchronizationContext? _eventContext;
@@ -23,20 +21,9 @@ public sealed class SyncCoordinator : ISyncCoordinator
     private DateTime? _lastSuccessfulSyncUtc;
 
     public SyncCoordinator(Func<Guid, SyncService> syncServiceFactory, Func<Guid, JsonOutboxStore> outboxFactory)
-        : this(syncServiceFactory, outboxFactory, DefaultPeriod, DefaultMutationDelay)
-    {
-    }
-
-    internal SyncCoordinator(
-        Func<Guid, SyncService> syncServiceFactory,
-        Func<Guid, JsonOutboxStore> outboxFactory,
-        TimeSpan period,
-        TimeSpan mutationDelay)
     {
         _syncServiceFactory = syncServiceFactory;
         _outboxFactory = outboxFactory;
-        _period = period;
-        _mutationDelay = mutationDelay;
     }
 
     public SyncStatusSnapshot CurrentStatus { get; private set; } = new(SyncStatusKind.NotStarted, null, 0);
@@ -97,10 +84,10 @@ public sealed class SyncCoordinator : ISyncCoordinator
             await SyncOnceAsync(service, outbox, stopToken).ConfigureAwait(false);
             while (!stopToken.IsCancellationRequested)
             {
-                if (await requested.WaitAsync(_period, stopToken).ConfigureAwait(false))
+                if (await requested.WaitAsync(Period, stopToken).ConfigureAwait(false))
                 {
                     // Let a burst of mutations settle, then sync them together.
-                    await Task.Delay(_mutationDelay, stopToken).ConfigureAwait(false);
+                    await Task.Delay(MutationDelay, stopToken).ConfigureAwait(false);
                     requested.Wait(0);
                 }
 
