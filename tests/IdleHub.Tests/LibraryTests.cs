@@ -84,7 +84,7 @@ public sealed class LibraryTests
         games.SearchText = "cookie";
         var cookie = Assert.Single(games.VisibleGames);
         games.SearchText = "zzz";
-        Assert.True(games.HasSearchResults);
+        Assert.True(games.HasSearchResults && !games.IsEmpty);
         games.SearchText = string.Empty;
 
         games.ToggleFavoriteCommand.Execute(cookie);
@@ -100,7 +100,7 @@ public sealed class LibraryTests
         games.Section = WorkspaceSection.Favorites;
 
         games.RemoveCard(games.VisibleGames[0]);
-        Assert.True(games.IsEmpty);
+        Assert.True(games.IsEmpty && !games.HasSearchResults);
         Assert.Equal("Você ainda não adicionou favoritos.", games.EmptyMessage);
         Assert.Single(library.Games.LoadGames());
     }

@@ -99,6 +99,13 @@ public sealed partial class BrowserSlotViewModel : ObservableObject
             return;
         }
 
+        if (value is null)
+        {
+            // The header's ComboBox lost its item (the account list changed): the panel keeps its account.
+            RevertAssignedAccountId();
+            return;
+        }
+
         AccountSelectionRequested?.Invoke(this, value);
     }
 

@@ -34,7 +34,7 @@ public sealed partial class GameLibraryViewModel : ObservableObject
     public event EventHandler<GameCardViewModel>? NewAccountRequested;
     public event EventHandler<GameCardViewModel>? RemoveRequested;
 
-    public bool IsEmpty => VisibleGames.Count == 0;
+    public bool IsEmpty => VisibleGames.Count == 0 && string.IsNullOrWhiteSpace(SearchText);
 
     public string EmptyMessage => Section switch
     {
@@ -43,7 +43,7 @@ public sealed partial class GameLibraryViewModel : ObservableObject
         _ => "Nenhum jogo na biblioteca",
     };
 
-    public bool HasSearchResults => _games.Count > 0 && VisibleGames.Count == 0;
+    public bool HasSearchResults => !string.IsNullOrWhiteSpace(SearchText) && VisibleGames.Count == 0;
 
     public bool ShowAddGame => Section is WorkspaceSection.Games or WorkspaceSection.Favorites;
 

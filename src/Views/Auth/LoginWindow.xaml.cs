@@ -21,6 +21,12 @@ public partial class LoginWindow : Window
             if (dialog.ShowDialog() == true)
                 await ViewModel.ConfirmTakeoverAsync();
         };
+        viewModel.PropertyChanged += (_, e) =>
+        {
+            // While shown, the password is typed in the TextBox: the PasswordBox takes it back when hidden.
+            if (e.PropertyName == nameof(LoginViewModel.IsPasswordVisible) && !viewModel.IsPasswordVisible)
+                PasswordInput.Password = viewModel.Password;
+        };
         Closed += (_, _) => viewModel.Dispose();
     }
 

@@ -258,8 +258,17 @@ public sealed partial class SettingsViewModel : ObservableObject
         Persist(settings => settings.StartupBehavior = value);
     }
 
-    partial void OnStartupWorkspaceIdChanged(string? value)
-        => Persist(settings => settings.StartupWorkspaceId = value);
+    partial void OnStartupWorkspaceIdChanged(string? oldValue, string? newValue)
+    {
+        // Refilling the workspace list empties the ComboBox, which pushes null: keep the saved choice.
+        if (newValue is null)
+        {
+            StartupWorkspaceId = oldValue;
+            return;
+        }
+
+        Persist(settings => settings.StartupWorkspaceId = newValue);
+    }
 
     partial void OnCheckForUpdatesAutomaticallyChanged(bool value)
         => Persist(settings => settings.CheckForUpdatesAutomatically = value);
