@@ -260,10 +260,11 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     partial void OnStartupWorkspaceIdChanged(string? oldValue, string? newValue)
     {
-        // Refilling the workspace list empties the ComboBox, which pushes null: keep the saved choice.
+        // Refilling the workspace list empties the ComboBox, which pushes null: keep the saved choice
+        // (the setter's PropertyChanged, raised next, hands it back to the ComboBox; nothing to save).
         if (newValue is null)
         {
-            StartupWorkspaceId = oldValue;
+            startupWorkspaceId = oldValue;
             return;
         }
 
