@@ -741,19 +741,15 @@ public sealed class AuthSessionService : ISyncAuthenticatedClient
             _deadlineTimer?.Dispose();
             _scheduledDeadlineEndUtc = endUtc;
             long generation = ++_deadlineGeneration;
-            TimeSpan due = endUtc - _timeProvider.GetUtcNow().UtcDateTime;
-            if (due < TimeSpan.Zero)
-            {
-                due = TimeSpan.Zero;
-            }
-            if (due > MaxDeadlineTimerDue)
-            {
-                due = MaxDeadlineTimerDue;
-            }
+            TimeSpan due = DeadlineTimerDue(endUtc);
             _deadlineTimer = _timeProvider.CreateTimer(
                 OnDeadlineTimerFired, generation, due, Timeout.InfiniteTimeSpan);
         }
     }
+
+    /// <summary>The wait until <paramref name="endUtc"/>: never negative, and at most what one timer step may take.</summary>
+    private TimeSpan DeadlineTimerDue(DateTime endUtc) =>
+        TimeSpan.FromTicks(Math.Clamp((endUtc - _timeProvider.GetUtcNow().UtcDateTime).Ticks, 0, MaxDeadlineTimerDue.Ticks));
 
     private void CancelDeadlineTimer()
     {
@@ -777,11 +773,11 @@ public sealed class AuthSessionService : ISyncAuthenticatedClient
             {
                 return;
             }
-            TimeSpan remaining = _scheduledDeadlineEndUtc!.Value - _timeProvider.GetUtcNow().UtcDateTime;
-            if (remaining > TimeSpan.Zero)
+            TimeSpan due = DeadlineTimerDue(_scheduledDeadlineEndUtc!.Value);
+            if (due > TimeSpan.Zero)
             {
                 // Fired at the cap while the end is still ahead: re-arm the same timer.
-                _deadlineTimer?.Change(remaining < MaxDeadlineTimerDue ? remaining : MaxDeadlineTimerDue, Timeout.InfiniteTimeSpan);
+                _deadlineTimer?.Change(due, Timeout.InfiniteTimeSpan);
                 return;
             }
         }
