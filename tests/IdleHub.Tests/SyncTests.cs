@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Reflection;
 using IdleHub.Infrastructure;
 using IdleHub.Models;
 using IdleHub.Services;
@@ -12,14 +13,14 @@ public sealed class SyncTests(StubBackend backend)
     private const string Password = "senha-forte-1";
 
     /// <summary>Provisions the user's dataset as App does on first sign-in, and builds SyncService like App.BuildSyncService.</summary>
-    private static (UserLibrary Library, SyncService Sync) Open(TestDevice device)
+    private static (UserLibrary Library, SyncService Sync) Open(TestDevice device, ISyncAuthenticatedClient? client = null)
     {
         var userId = device.Auth.CurrentUser!.Id;
         Assert.True(new ClaimFlowCoordinator(new LegacyDatasetMigrationService(device.Paths))
             .EnsureUserDatasetProvisioned(userId, () => ClaimPromptOutcome.StartEmpty, out _));
         var paths = new AppPathProvider(device.Root, userId);
         var sync = new SyncService(
-            device.Auth,
+            client ?? device.Auth,
             new JsonSyncStateStore(paths),
             new JsonAccountGroupStore(paths),
             new JsonAccountProfileStore(paths),
@@ -88,6 +89,40 @@ public sealed class SyncTests(StubBackend backend)
     }
 
     [Fact]
+    public async Task EditsMadeWhileASyncAwaitsTheServer_AreKept()
+    {
+        var device = new TestDevice(backend.BaseUrl);
+        await device.RegisterAsync(backend, Password);
+        var hook = UpsertHook.Over(device.Auth);
+        var (library, sync) = Open(device, (ISyncAuthenticatedClient)hook);
+        await SyncAsync(sync);
+
+        // A game is added while the flush pushes an earlier edit: it stays, and so does its queued push.
+        library.Games.SaveGames([GameDefinition.Create("Idle Miner", "https://miner.example/play", "")]);
+        var added = GameDefinition.Create("Durante", "https://durante.example/", "");
+        hook.Edit = () => library.Games.SaveGames([.. library.Games.LoadGames(), added]);
+        await SyncAsync(sync);
+        Assert.Contains(library.Games.LoadGames(), game => game.Id == added.Id);
+        Assert.Equal(added.Id, Assert.Single(library.Outbox.Load()).ResourceId);
+
+        // The first sync of another user pushes its rows when a game is added and the server goes down.
+        var ownBackend = new StubBackend();
+        await ownBackend.InitializeAsync();
+        var offline = new TestDevice(ownBackend.BaseUrl);
+        await offline.RegisterAsync(ownBackend, Password);
+        var offlineHook = UpsertHook.Over(offline.Auth);
+        var (offlineLibrary, offlineSync) = Open(offline, (ISyncAuthenticatedClient)offlineHook);
+        offlineHook.Edit = () =>
+        {
+            offlineLibrary.Games.SaveGames([added]);
+            ownBackend.StopAsync().Wait();
+        };
+        Assert.Equal("NETWORK_ERROR", (await offlineSync.SyncOnceAsync()).ErrorCode);
+        Assert.Equal(added.Id, Assert.Single(offlineLibrary.Games.LoadGames()).Id);
+        await ownBackend.DisposeAsync();
+    }
+
+    [Fact]
     public async Task Coordinator_ReportsSyncedThenOfflinePendingWhileTheServerIsDown()
     {
         var ownBackend = new StubBackend();
@@ -127,5 +162,31 @@ public sealed class SyncTests(StubBackend backend)
             if (status.Kind == kind)
                 return status;
         }
+    }
+}
+
+/// <summary>The signed-in client, with one step of the user's taken just before the next upsert leaves.</summary>
+public class UpsertHook : DispatchProxy
+{
+    private ISyncAuthenticatedClient _inner = null!;
+
+    public Action? Edit { get; set; }
+
+    public static UpsertHook Over(ISyncAuthenticatedClient inner)
+    {
+        var hook = (UpsertHook)(object)Create<ISyncAuthenticatedClient, UpsertHook>();
+        hook._inner = inner;
+        return hook;
+    }
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args)
+    {
+        if (method!.Name.StartsWith("Upsert", StringComparison.Ordinal) && Edit is { } edit)
+        {
+            Edit = null;
+            edit();
+        }
+
+        return method.Invoke(_inner, args);
     }
 }

@@ -121,7 +121,8 @@ public sealed class SyncService : ISyncService
             });
         }
 
-        var pendingOverlayKeys = BuildPendingOverlayKeys(_outbox.Load());
+        var seedOutbox = _outbox.Load();
+        var pendingOverlayKeys = BuildPendingOverlayKeys(seedOutbox);
         catalogBatch = ApplyPendingLocalOverlay(catalogBatch, pendingOverlayKeys, SyncResourceKind.GameCatalogEntry, dto => dto.Id);
         groupBatch = ApplyPendingLocalOverlay(groupBatch, pendingOverlayKeys, SyncResourceKind.AccountGroup, dto => dto.Id);
         accountBatch = ApplyPendingLocalOverlay(accountBatch, pendingOverlayKeys, SyncResourceKind.GameAccount, dto => dto.Id);
@@ -235,6 +236,7 @@ public sealed class SyncService : ISyncService
                 cancellationToken);
         }
 
+        TakeEditsQueuedSince(seedOutbox, games, groups, accounts, workspaces);
         _gameStore.SaveGames(games);
         _groupStore.SaveGroups(groups);
         _accountStore.SaveAccounts(accounts);
@@ -270,17 +272,19 @@ public sealed class SyncService : ISyncService
 
         // Post-seed flush pass: offline edits queued while the seed was
         // running still push this cycle.
-        var postSeedPending = _outbox.Load().ToList();
+        var postSeedOutbox = _outbox.Load();
+        var postSeedPending = postSeedOutbox.ToList();
         var postSeedNowUtc = DateTime.UtcNow;
         var (gamePostFlushOk, gamePostFlushFailed) = await FlushGameCatalogEntriesAsync(games, postSeedPending, postSeedNowUtc, cancellationToken);
         var (groupPostFlushOk, groupPostFlushFailed) = await FlushAccountGroupsAsync(groups, postSeedPending, postSeedNowUtc, cancellationToken);
         var (accountPostFlushOk, accountPostFlushFailed) = await FlushGameAccountsAsync(accounts, postSeedPending, postSeedNowUtc, cancellationToken);
         var (workspacePostFlushOk, workspacePostFlushFailed) = await FlushWorkspacesAsync(workspaces, postSeedPending, postSeedNowUtc, cancellationToken);
+        TakeEditsQueuedSince(postSeedOutbox, games, groups, accounts, workspaces);
         _gameStore.SaveGames(games);
         _groupStore.SaveGroups(groups);
         _accountStore.SaveAccounts(accounts);
         _workspaceStore.SaveWorkspaces(workspaces);
-        _outbox.Save(postSeedPending);
+        _outbox.Save(OutboxAfterFlush(postSeedOutbox, postSeedPending));
 
         return new SyncOnceResult
         {
@@ -309,7 +313,8 @@ public sealed class SyncService : ISyncService
         var groups = _groupStore.LoadGroups().ToList();
         var accounts = _accountStore.LoadAccounts().ToList();
         var workspaces = _workspaceStore.LoadWorkspaces().ToList();
-        var pending = _outbox.Load().ToList();
+        var loadedOutbox = _outbox.Load();
+        var pending = loadedOutbox.ToList();
 
         var (gamesFlushedOk, gamesFlushedFailed) = await FlushGameCatalogEntriesAsync(games, pending, nowUtc, cancellationToken);
         var (groupsFlushedOk, groupsFlushedFailed) = await FlushAccountGroupsAsync(groups, pending, nowUtc, cancellationToken);
@@ -317,11 +322,12 @@ public sealed class SyncService : ISyncService
         var (workspacesFlushedOk, workspacesFlushedFailed) = await FlushWorkspacesAsync(workspaces, pending, nowUtc, cancellationToken);
         var outboxPushed = gamesFlushedOk + groupsFlushedOk + accountsFlushedOk + workspacesFlushedOk;
         var outboxFailed = gamesFlushedFailed + groupsFlushedFailed + accountsFlushedFailed + workspacesFlushedFailed;
+        TakeEditsQueuedSince(loadedOutbox, games, groups, accounts, workspaces);
         _gameStore.SaveGames(games);
         _groupStore.SaveGroups(groups);
         _accountStore.SaveAccounts(accounts);
         _workspaceStore.SaveWorkspaces(workspaces);
-        _outbox.Save(pending);
+        _outbox.Save(OutboxAfterFlush(loadedOutbox, pending));
 
         var previousCursor = state.LastServerCursorUtc;
         var cursorsThisCycle = new List<DateTime>();
@@ -518,6 +524,79 @@ public sealed class SyncService : ISyncService
         }
 
         return batch.Where(dto => !pendingOverlayKeys.Contains(PendingKey(kind, id(dto)))).ToList();
+    }
+
+    // Edits the user made while this cycle awaited the server reached the stores and queued
+    // a new outbox entry since `before` was read: those rows are taken as the stores hold them
+    // now, so saving this cycle's lists does not undo them.
+    private void TakeEditsQueuedSince(
+        IReadOnlyList<OutboxOperation> before,
+        List<GameDefinition> games,
+        List<AccountGroup> groups,
+        List<AccountProfile> accounts,
+        List<WorkspacePreset> workspaces)
+    {
+        var queued = _outbox.Load()
+            .Where(op => !before.Any(earlier => SameOperation(earlier, op)))
+            .Select(op => PendingKey(op.ResourceType, op.ResourceId))
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        if (queued.Count == 0)
+        {
+            return;
+        }
+
+        TakeStoredRows(games, _gameStore.LoadGames(), queued, SyncResourceKind.GameCatalogEntry, game => game.Id);
+        TakeStoredRows(groups, _groupStore.LoadGroups(), queued, SyncResourceKind.AccountGroup, group => group.Id);
+        TakeStoredRows(accounts, _accountStore.LoadAccounts(), queued, SyncResourceKind.GameAccount, account => account.Id);
+        TakeStoredRows(workspaces, _workspaceStore.LoadWorkspaces(), queued, SyncResourceKind.Workspace, workspace => workspace.Id);
+    }
+
+    private static void TakeStoredRows<T>(
+        List<T> rows,
+        IReadOnlyList<T> stored,
+        HashSet<string> queued,
+        SyncResourceKind kind,
+        Func<T, string> id)
+    {
+        var edited = stored
+            .Where(row => queued.Contains(PendingKey(kind, id(row))))
+            .ToDictionary(id, StringComparer.OrdinalIgnoreCase);
+        for (var i = rows.Count - 1; i >= 0; i--)
+        {
+            if (!queued.Contains(PendingKey(kind, id(rows[i]))))
+            {
+                continue;
+            }
+
+            if (edited.Remove(id(rows[i]), out var storedRow))
+            {
+                rows[i] = storedRow;
+            }
+            else
+            {
+                rows.RemoveAt(i);
+            }
+        }
+
+        rows.AddRange(edited.Values);
+    }
+
+    // The outbox as it stands now, less the operations this flush pushed, with the retry marks
+    // of those that failed; operations queued during the flush stay for the next one.
+    private List<OutboxOperation> OutboxAfterFlush(IReadOnlyList<OutboxOperation> before, List<OutboxOperation> pending)
+    {
+        return _outbox.Load()
+            .Where(op => !before.Any(earlier => SameOperation(earlier, op)) || pending.Any(left => SameOperation(left, op)))
+            .Select(op => pending.FirstOrDefault(left => SameOperation(left, op)) ?? op)
+            .ToList();
+    }
+
+    // The outbox-tracking stores replace an entry, with a new stamp, when its resource changes again.
+    private static bool SameOperation(OutboxOperation earlier, OutboxOperation later)
+    {
+        return earlier.ResourceType == later.ResourceType
+            && string.Equals(earlier.ResourceId, later.ResourceId, StringComparison.OrdinalIgnoreCase)
+            && earlier.UpdatedAtUtc == later.UpdatedAtUtc;
     }
 
     private static string PendingKey(SyncResourceKind kind, Guid id)
