@@ -64,6 +64,8 @@ public sealed partial class LoginViewModel : ObservableObject, IDisposable
 
         IsBusy = true;
         ErrorMessage = string.Empty;
+        // A takeover confirmed after this login is for the password, not a declined Google attempt.
+        _pendingGoogleAttemptToken = null;
 
         var offerTakeover = false;
 
