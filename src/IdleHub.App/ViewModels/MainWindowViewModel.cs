@@ -150,7 +150,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     public bool IsSettingsSection => SelectedSection == WorkspaceSection.Settings;
 
-    public int LayoutRows => SelectedLayout == WorkspaceLayoutMode.Four ? 2 : 1;
+    public int LayoutRows => SelectedLayout is WorkspaceLayoutMode.Three or WorkspaceLayoutMode.Four ? 2 : 1;
 
     public int LayoutColumns => SelectedLayout == WorkspaceLayoutMode.Single ? 1 : 2;
 

@@ -379,16 +379,39 @@ public partial class BrowserHost : UserControl
             return;
         }
 
-        await WaitForBrowserLoadedAsync(session.Browser);
+        // A second show of a session still initializing waits for that run: a second
+        // environment for the same browser would fail and track the session twice.
+        if (session.Initialization is { } running)
+        {
+            await running;
+            return;
+        }
 
-        var environment = await _environmentService.CreateForProfileAsync(session.Profile);
-        await session.Browser.EnsureCoreWebView2Async(environment);
-        session.Environment = environment;
-        session.InitializedAt ??= DateTimeOffset.UtcNow;
-        session.IsInitialized = true;
-        AttachBrowserEvents(session);
-        _resourceMonitorService.TrackSession(session);
-        _viewModel?.RegisterBrowserSession(session.Profile);
+        var initialization = new TaskCompletionSource();
+        session.Initialization = initialization.Task;
+        try
+        {
+            await WaitForBrowserLoadedAsync(session.Browser);
+
+            var environment = await _environmentService.CreateForProfileAsync(session.Profile);
+            await session.Browser.EnsureCoreWebView2Async(environment);
+            session.Environment = environment;
+            session.InitializedAt ??= DateTimeOffset.UtcNow;
+            session.IsInitialized = true;
+            AttachBrowserEvents(session);
+            _resourceMonitorService.TrackSession(session);
+            _viewModel?.RegisterBrowserSession(session.Profile);
+            initialization.SetResult();
+        }
+        catch (Exception ex)
+        {
+            initialization.SetException(ex);
+            throw;
+        }
+        finally
+        {
+            session.Initialization = null;
+        }
     }
 
     private void OnBrowserSessionReloadRequested(object? sender, string accountId)

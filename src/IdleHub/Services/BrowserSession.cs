@@ -29,4 +29,7 @@ public sealed class BrowserSession
     public bool EventsAttached { get; set; }
 
     public bool IsInitialized { get; set; }
+
+    /// <summary>The initialization under way, while one is.</summary>
+    public Task? Initialization { get; set; }
 }
