@@ -236,7 +236,7 @@ public sealed class SyncService : ISyncService
                 cancellationToken);
         }
 
-        TakeEditsQueuedSince(seedOutbox, games, groups, accounts, workspaces);
+        TakeEditsQueuedSince(seedOutbox, _outbox.Load(), games, groups, accounts, workspaces);
         _gameStore.SaveGames(games);
         _groupStore.SaveGroups(groups);
         _accountStore.SaveAccounts(accounts);
@@ -279,12 +279,13 @@ public sealed class SyncService : ISyncService
         var (groupPostFlushOk, groupPostFlushFailed) = await FlushAccountGroupsAsync(groups, postSeedPending, postSeedNowUtc, cancellationToken);
         var (accountPostFlushOk, accountPostFlushFailed) = await FlushGameAccountsAsync(accounts, postSeedPending, postSeedNowUtc, cancellationToken);
         var (workspacePostFlushOk, workspacePostFlushFailed) = await FlushWorkspacesAsync(workspaces, postSeedPending, postSeedNowUtc, cancellationToken);
-        TakeEditsQueuedSince(postSeedOutbox, games, groups, accounts, workspaces);
+        var outboxAfterPostSeedFlush = _outbox.Load();
+        TakeEditsQueuedSince(postSeedOutbox, outboxAfterPostSeedFlush, games, groups, accounts, workspaces);
         _gameStore.SaveGames(games);
         _groupStore.SaveGroups(groups);
         _accountStore.SaveAccounts(accounts);
         _workspaceStore.SaveWorkspaces(workspaces);
-        _outbox.Save(OutboxAfterFlush(postSeedOutbox, postSeedPending));
+        _outbox.Save(OutboxAfterFlush(postSeedOutbox, outboxAfterPostSeedFlush, postSeedPending));
 
         return new SyncOnceResult
         {
@@ -322,12 +323,13 @@ public sealed class SyncService : ISyncService
         var (workspacesFlushedOk, workspacesFlushedFailed) = await FlushWorkspacesAsync(workspaces, pending, nowUtc, cancellationToken);
         var outboxPushed = gamesFlushedOk + groupsFlushedOk + accountsFlushedOk + workspacesFlushedOk;
         var outboxFailed = gamesFlushedFailed + groupsFlushedFailed + accountsFlushedFailed + workspacesFlushedFailed;
-        TakeEditsQueuedSince(loadedOutbox, games, groups, accounts, workspaces);
+        var outboxAfterFlush = _outbox.Load();
+        TakeEditsQueuedSince(loadedOutbox, outboxAfterFlush, games, groups, accounts, workspaces);
         _gameStore.SaveGames(games);
         _groupStore.SaveGroups(groups);
         _accountStore.SaveAccounts(accounts);
         _workspaceStore.SaveWorkspaces(workspaces);
-        _outbox.Save(OutboxAfterFlush(loadedOutbox, pending));
+        _outbox.Save(OutboxAfterFlush(loadedOutbox, outboxAfterFlush, pending));
 
         var previousCursor = state.LastServerCursorUtc;
         var cursorsThisCycle = new List<DateTime>();
@@ -527,19 +529,17 @@ public sealed class SyncService : ISyncService
     }
 
     // Edits the user made while this cycle awaited the server reached the stores and queued
-    // a new outbox entry since `before` was read: those rows are taken as the stores hold them
-    // now, so saving this cycle's lists does not undo them.
+    // a new outbox entry between `before` and `now`: those rows are taken as the stores hold
+    // them now, so saving this cycle's lists does not undo them.
     private void TakeEditsQueuedSince(
         IReadOnlyList<OutboxOperation> before,
+        IReadOnlyList<OutboxOperation> now,
         List<GameDefinition> games,
         List<AccountGroup> groups,
         List<AccountProfile> accounts,
         List<WorkspacePreset> workspaces)
     {
-        var queued = _outbox.Load()
-            .Where(op => !before.Any(earlier => SameOperation(earlier, op)))
-            .Select(op => PendingKey(op.ResourceType, op.ResourceId))
-            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var queued = BuildPendingOverlayKeys(now.Where(op => !before.Any(earlier => SameOperation(earlier, op))));
         if (queued.Count == 0)
         {
             return;
@@ -583,9 +583,12 @@ public sealed class SyncService : ISyncService
 
     // The outbox as it stands now, less the operations this flush pushed, with the retry marks
     // of those that failed; operations queued during the flush stay for the next one.
-    private List<OutboxOperation> OutboxAfterFlush(IReadOnlyList<OutboxOperation> before, List<OutboxOperation> pending)
+    private static List<OutboxOperation> OutboxAfterFlush(
+        IReadOnlyList<OutboxOperation> before,
+        IReadOnlyList<OutboxOperation> now,
+        List<OutboxOperation> pending)
     {
-        return _outbox.Load()
+        return now
             .Where(op => !before.Any(earlier => SameOperation(earlier, op)) || pending.Any(left => SameOperation(left, op)))
             .Select(op => pending.FirstOrDefault(left => SameOperation(left, op)) ?? op)
             .ToList();
