@@ -1,0 +1,10 @@
+namespace IdleHub.Services.Sync;
+
+public enum SyncOnceStatus
+{
+    NotAuthenticated,
+    OwnerNotSet,
+    OwnerMismatch,
+    Success,
+    Failed
+}
