@@ -3,7 +3,7 @@ using IdleHub.Models;
 namespace IdleHub.Services.Sync;
 
 /// <summary>
-/// Maps local models to server DTOs and back. (plan §3.2, §3.3, §3.4)
+/// Maps local models to server DTOs and back.
 /// </summary>
 public static class SyncMappers
 {

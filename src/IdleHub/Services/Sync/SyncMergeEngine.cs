@@ -1,7 +1,7 @@
 namespace IdleHub.Services.Sync;
 
 /// <summary>
-/// Per-resource pull merge (plan §4.2) and push-conflict resolution (plan §3.1/§3.5).
+/// Per-resource pull merge and push-conflict resolution.
 /// On pull, <c>client_updated_at</c> decides (last-write-wins).
 /// </summary>
 public static class SyncMergeEngine
@@ -52,7 +52,7 @@ public static class SyncMergeEngine
     }
 
     /// <summary>
-    /// Force-apply the server version (409 conflict / 412 expired base revision, plan §3.5).
+    /// Force-apply the server version (409 conflict / 412 expired base revision).
     /// A tombstone removes the local item by id; otherwise the item is added or overwritten.
     /// </summary>
     public static void ApplyAuthoritative<TLocal, TSynced>(

@@ -1,6 +1,6 @@
 namespace IdleHub.Services.Sync;
 
-/// <summary>Per-resource pull/push counters for one sync round (plan §4.5 summary log).</summary>
+/// <summary>Per-resource pull/push counters for one sync round.</summary>
 public sealed record SyncResourceResult(int Pulled, int Pushed, int Tombstoned);
 
 /// <summary>

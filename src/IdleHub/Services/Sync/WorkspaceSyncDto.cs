@@ -4,7 +4,7 @@ namespace IdleHub.Services.Sync;
 
 /// <summary>
 /// Every syncable resource has a stable ID, deleted_at is a soft-delete
-/// marker (tombstone) and client_updated_at is used for last-write-wins. (See MULTI_DEVICE_SYNC_PLAN.md §0.3.1, §3.)
+/// marker (tombstone) and client_updated_at is used for last-write-wins.
 /// The DateTimeOffset values of the local models are normalized to a UTC DateTime for sync/API.
 /// </summary>
 public sealed record WorkspaceSyncDto(
