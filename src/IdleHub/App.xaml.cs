@@ -116,7 +116,7 @@ public partial class App : Application
 
     private bool EnsureUserDatasetProvisioned(Guid userId, string? email)
     {
-        var flowFailed = _claimFlow!.EnsureUserDatasetProvisioned(
+        var provisioned = _claimFlow!.EnsureUserDatasetProvisioned(
             userId,
             () =>
             {
@@ -139,7 +139,7 @@ public partial class App : Application
                 MessageBoxImage.Warning);
         }
 
-        return flowFailed;
+        return provisioned;
     }
 
     private void ShowLoginWindow(string? initialMessage = null)

@@ -49,7 +49,7 @@ public sealed class AppPathProvider
 
 	public string GetWebViewUserDataFolder(string profileId)
 	{
-		var folder = Path.Combine(GetProfilePath(profileId, true), "WebView2UserData");
+		var folder = Path.Combine(GetProfilePath(profileId), "WebView2UserData");
 		Directory.CreateDirectory(folder);
 		return folder;
 	}

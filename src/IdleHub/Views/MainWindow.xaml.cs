@@ -149,8 +149,8 @@ public partial class MainWindow : Window
             ? "Remover este jogo da biblioteca?"
             : $"Existem {accountCount} contas associadas a este jogo.\n\nRemover o jogo não excluirá suas contas ou sessões.";
 
-        if (System.Windows.MessageBox.Show(this, message, "Remover jogo",
-                System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes)
+        if (MessageBox.Show(this, message, "Remover jogo",
+                MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
         {
             ViewModel.RemoveGame(card);
         }
@@ -422,21 +422,21 @@ public partial class MainWindow : Window
         }
     }
 
-    private void OnWindowKeyDown(object? sender, System.Windows.Input.KeyEventArgs e)
+    private void OnWindowKeyDown(object? sender, KeyEventArgs e)
     {
-        if (e.Key == System.Windows.Input.Key.F11)
+        if (e.Key == Key.F11)
         {
             ViewModel.IsFullscreen = !ViewModel.IsFullscreen;
             return;
         }
 
-        if (e.Key == System.Windows.Input.Key.F10)
+        if (e.Key == Key.F10)
         {
             ViewModel.ToggleFocusModeCommand.Execute(null);
             return;
         }
 
-        if (e.Key == System.Windows.Input.Key.Escape)
+        if (e.Key == Key.Escape)
         {
             if (ViewModel.IsFullscreen)
             {
@@ -451,16 +451,14 @@ public partial class MainWindow : Window
         }
     }
 
-    private void OnAccountMenuClick(object sender, System.Windows.RoutedEventArgs e)
+    private void OnAccountMenuClick(object sender, RoutedEventArgs e)
     {
-        if (sender is not System.Windows.Controls.Button button || button.ContextMenu is null)
+        if (sender is not Button button || button.ContextMenu is null)
         {
             return;
         }
 
-        object? accountItem = button.DataContext;
-
-        if (accountItem is AccountProfileItemViewModel account)
+        if (button.DataContext is AccountProfileItemViewModel account)
         {
             MenuItem? moveMenu = button.ContextMenu.Items
                 .OfType<MenuItem>()
@@ -490,9 +488,9 @@ public partial class MainWindow : Window
         button.ContextMenu.IsOpen = true;
     }
 
-    private void OnGroupMenuClick(object sender, System.Windows.RoutedEventArgs e)
+    private void OnGroupMenuClick(object sender, RoutedEventArgs e)
     {
-        if (sender is not System.Windows.Controls.Button button || button.ContextMenu is null)
+        if (sender is not Button button || button.ContextMenu is null)
         {
             return;
         }
@@ -533,8 +531,8 @@ public partial class MainWindow : Window
             ? $"Excluir o perfil \"{group.Name}\"?\n\nAs {group.AccountCount} conta(s) deste perfil serão movidas para \"Sem perfil\" - nenhuma conta será apagada."
             : $"Excluir o perfil \"{group.Name}\"?";
 
-        if (System.Windows.MessageBox.Show(this, message, "Excluir perfil",
-                System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes)
+        if (MessageBox.Show(this, message, "Excluir perfil",
+                MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
         {
             ViewModel.DeleteGroup(group);
         }
@@ -557,8 +555,7 @@ public partial class MainWindow : Window
                 Owner = this
             };
 
-            bool? result = dialog.ShowDialog();
-            if (result != true)
+            if (dialog.ShowDialog() != true)
             {
                 e.Cancel = true;
                 return;

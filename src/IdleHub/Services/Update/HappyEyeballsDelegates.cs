@@ -1,9 +1,5 @@
 using System.Net;
-using System.Net.Http;
-using System.Threading;
-using System.Threading.Tasks;
 
-using System.Net.Http.Headers;
 namespace IdleHub.Services.Update;
 
 public delegate Task<IReadOnlyList<IPAddress>> HappyEyeballsDnsResolver(string host, CancellationToken cancellationToken);
