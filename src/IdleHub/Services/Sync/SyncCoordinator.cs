@@ -1,3 +1,5 @@
+using IdleHub.Services.Auth;
+
 namespace IdleHub.Services.Sync;
 
 /// <summary>
@@ -126,7 +128,7 @@ public sealed class SyncCoordinator : ISyncCoordinator
         }
         else
         {
-            Publish(result.ErrorCode == "NETWORK_ERROR" ? SyncStatusKind.OfflinePending : SyncStatusKind.Error, outbox, stopToken);
+            Publish(result.ErrorCode == ApiTransport.NetworkError ? SyncStatusKind.OfflinePending : SyncStatusKind.Error, outbox, stopToken);
         }
     }
 

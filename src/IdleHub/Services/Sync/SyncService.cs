@@ -806,7 +806,7 @@ public sealed class SyncService : ISyncService
         return new SyncOnceResult
         {
             Status = SyncOnceStatus.Failed,
-            ErrorCode = errorCode ?? "NETWORK_ERROR",
+            ErrorCode = errorCode ?? ApiTransport.NetworkError,
             CursorAdvanced = false,
             OutboxPushed = outboxPushed,
             OutboxFailed = outboxFailed
