@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Windows;
 using System.Windows.Data;
 
 namespace IdleHub.Infrastructure;
@@ -22,11 +23,11 @@ public sealed class InverseBooleanToVisibilityConverter : IValueConverter
 	public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
 	{
 		var isFalse = value is bool b && !b;
-		return isFalse ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+		return isFalse ? Visibility.Visible : Visibility.Collapsed;
 	}
 
 	public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
 	{
-		return value is System.Windows.Visibility visibility && visibility != System.Windows.Visibility.Visible;
+		return value is Visibility visibility && visibility != Visibility.Visible;
 	}
 }

@@ -57,7 +57,7 @@ public sealed class AppSettingsStore
                 settings.StartupBehavior = StartupBehavior.RestoreLastState;
             }
 
-            settings.SlotAccounts ??= new System.Collections.Generic.Dictionary<int, string>();
+            settings.SlotAccounts ??= new Dictionary<int, string>();
 
             if (settings.SlotAccounts.Keys.Any(key => key is < 1 or > 4))
             {

@@ -23,10 +23,6 @@ public sealed partial class PerformanceViewModel : ObservableObject
     [ObservableProperty]
     private PerformanceSortMode selectedSortMode = PerformanceSortMode.Memory;
 
-    public PerformanceViewModel()
-    {
-    }
-
     public ObservableCollection<PerformanceSessionViewModel> Sessions { get; } = new();
 
     public IReadOnlyList<PerformanceSortOption> SortOptions { get; } =

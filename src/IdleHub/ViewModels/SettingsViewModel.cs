@@ -1,11 +1,13 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
-using System.Windows.Forms;
+using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using IdleHub.Infrastructure;
 using IdleHub.Models;
 using IdleHub.Services;
+using IdleHub.Services.Auth;
 using IdleHub.Services.Update;
 
 namespace IdleHub.ViewModels;
@@ -16,10 +18,10 @@ public sealed partial class SettingsViewModel : ObservableObject
     private readonly ThemeService _themeService;
     private readonly IStartupRegistrationService _startupService;
     private readonly WorkspacesViewModel _workspaces;
-    private readonly Infrastructure.AppPathProvider _pathProvider;
-    private readonly Services.Auth.AuthSessionService _authSession;
+    private readonly AppPathProvider _pathProvider;
+    private readonly AuthSessionService _authSession;
     private readonly PeriodicUpdateChecker _updateChecker;
-    private readonly System.Windows.Threading.DispatcherTimer _entitlementCountdownTimer;
+    private readonly DispatcherTimer _entitlementCountdownTimer;
 
     private bool _isSyncingTheme;
 
@@ -28,14 +30,14 @@ public sealed partial class SettingsViewModel : ObservableObject
     public event EventHandler? SupportFeedbackRequested;
     public event EventHandler<UpdateManifestDto>? UpdateAvailable;
 
-    public System.Collections.Generic.IReadOnlyList<CloseBehaviorOption> CloseBehaviorOptions { get; } =
+    public IReadOnlyList<CloseBehaviorOption> CloseBehaviorOptions { get; } =
     [
         new(CloseBehavior.Ask, "Perguntar o que fazer"),
         new(CloseBehavior.MinimizeToTray, "Minimizar para bandeja"),
         new(CloseBehavior.Exit, "Sair do IdleDock"),
     ];
 
-    public System.Collections.Generic.IReadOnlyList<StartupBehaviorOption> StartupBehaviorOptions { get; } =
+    public IReadOnlyList<StartupBehaviorOption> StartupBehaviorOptions { get; } =
     [
         new(StartupBehavior.RestoreLastState, "Restaurar última sessão"),
         new(StartupBehavior.OpenWorkspace, "Abrir workspace específico"),
@@ -47,8 +49,8 @@ public sealed partial class SettingsViewModel : ObservableObject
         ThemeService themeService,
         IStartupRegistrationService startupService,
         WorkspacesViewModel workspaces,
-        Infrastructure.AppPathProvider pathProvider,
-        Services.Auth.AuthSessionService authSession)
+        AppPathProvider pathProvider,
+        AuthSessionService authSession)
     {
         _settingsStore = settingsStore;
         _themeService = themeService;
@@ -74,7 +76,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
         _themeService.ThemeApplied += (_, _) => SyncThemeMode();
 
-        _entitlementCountdownTimer = new System.Windows.Threading.DispatcherTimer
+        _entitlementCountdownTimer = new DispatcherTimer
         {
             Interval = TimeSpan.FromSeconds(1)
         };
