@@ -44,6 +44,22 @@ public sealed class LibraryTests
         Assert.Equal((true, null), await library.Accounts.TryDeleteProfileDataAsync(account.Id));
         Assert.False(Directory.Exists(library.Paths.GetProfilePath(account.Id, create: false)));
         Assert.False((await library.Accounts.TryDeleteProfileDataAsync("../../fora")).Success);
+
+        // Two stored accounts with one id: the first keeps the id and its browser data, the second gets a new id.
+        var shared = Guid.NewGuid().ToString("D");
+        var cookies = Path.Combine(library.Paths.GetWebViewUserDataFolder(shared), "Cookies");
+        File.WriteAllText(cookies, "sessao");
+        File.WriteAllText(library.Paths.AccountsFilePath,
+            $$"""[{ "Id": "{{shared}}", "Name": "Primeira" }, { "Id": "{{shared}}", "Name": "Segunda" }]""");
+        var loaded = library.Accounts.LoadAccounts();
+        Assert.Equal(shared, loaded[0].Id);
+        Assert.NotEqual(shared, loaded[1].Id);
+        Assert.True(File.Exists(cookies));
+
+        // An accounts file that cannot be read is kept aside before the default account replaces it.
+        File.WriteAllText(library.Paths.AccountsFilePath, """[{ "Name": "Primeira", "CreatedAt": "ontem" }]""");
+        Assert.Equal("Conta principal", Assert.Single(library.Accounts.LoadAccounts()).Name);
+        Assert.Contains("ontem", File.ReadAllText(Assert.Single(Directory.GetFiles(library.Paths.DataPath, "accounts.json.*.bak"))));
     }
 
     [Fact]
@@ -203,6 +219,12 @@ public sealed class LibraryTests
         Assert.True(flow.EnsureUserDatasetProvisioned(links, () => ClaimPromptOutcome.LinkToAccount, out _));
         Assert.Equal(game.Id, new JsonGameDefinitionStore(new AppPathProvider(_root, links)).LoadGames().Single().Id);
         Assert.True(flow.EnsureUserDatasetProvisioned(links, () => throw new InvalidOperationException("já provisionado"), out _));
+
+        // A legacy file that cannot be read fails the link instead of being left behind.
+        File.WriteAllText(legacy.WorkspacesFilePath, "[{ quebrado");
+        var unreadable = Guid.NewGuid();
+        Assert.False(flow.EnsureUserDatasetProvisioned(unreadable, () => ClaimPromptOutcome.LinkToAccount, out message));
+        Assert.NotNull(message);
     }
 
     [Fact]

@@ -46,6 +46,8 @@ public sealed class JsonAccountProfileStore : IAccountProfileStore
         {
             // If the JSON is broken, rebuild a safe default instead of crashing
             // the whole app on startup.
+            // The broken file is kept aside first.
+            File.Copy(_pathProvider.AccountsFilePath, $"{_pathProvider.AccountsFilePath}.{DateTime.UtcNow:yyyyMMddHHmmss}.bak");
         }
 
         var fallbackAccounts = new[] { AccountProfile.Default };
@@ -179,7 +181,8 @@ public sealed class JsonAccountProfileStore : IAccountProfileStore
             id = Guid.NewGuid().ToString("D");
         }
 
-        if (!string.Equals(rawId, id, StringComparison.OrdinalIgnoreCase))
+        // A duplicate id leaves the folder with the account that keeps the id.
+        if (!string.Equals(rawId, id, StringComparison.OrdinalIgnoreCase) && !usedIds.Contains(rawId!))
         {
             TryMoveProfileDirectory(rawId, id);
         }

@@ -37,6 +37,13 @@ public sealed class LegacyDatasetMigrationService : ILegacyDatasetMigrationServi
     {
         try
         {
+            // The stores read a file they cannot parse as empty (or as the default account):
+            // such a file fails the claim instead of being left behind.
+            EnsureReadable<AccountProfile>(_legacyPaths.AccountsFilePath);
+            EnsureReadable<AccountGroup>(_legacyPaths.AccountGroupsFilePath);
+            EnsureReadable<GameDefinition>(_legacyPaths.GamesFilePath);
+            EnsureReadable<WorkspacePreset>(_legacyPaths.WorkspacesFilePath);
+
             var legacyAccountStore = new JsonAccountProfileStore(_legacyPaths);
             var legacyGroupStore = new JsonAccountGroupStore(_legacyPaths);
             var legacyGameStore = new JsonGameDefinitionStore(_legacyPaths);
@@ -131,6 +138,14 @@ public sealed class LegacyDatasetMigrationService : ILegacyDatasetMigrationServi
             && original.SlotAccountIds.All(slot =>
                 workspace.SlotAccountIds.TryGetValue(slot.Key, out var accountId)
                 && string.Equals(slot.Value, accountId, StringComparison.OrdinalIgnoreCase)));
+    }
+
+    private static void EnsureReadable<T>(string path)
+    {
+        if (File.Exists(path))
+        {
+            JsonSerializer.Deserialize<List<T>>(File.ReadAllText(path), DetectionJsonOptions);
+        }
     }
 
     private static bool HasRecords<T>(string path)
