@@ -105,6 +105,21 @@ public sealed class SyncTests(StubBackend backend)
         Assert.Contains(library.Games.LoadGames(), game => game.Id == added.Id);
         Assert.Equal(added.Id, Assert.Single(library.Outbox.Load()).ResourceId);
 
+        // On a user's first sync, a game added during the seed is pushed after it, and one added meanwhile stays queued.
+        var fresh = new TestDevice(backend.BaseUrl);
+        await fresh.RegisterAsync(backend, Password);
+        var freshHook = UpsertHook.Over(fresh.Auth);
+        var (freshLibrary, freshSync) = Open(fresh, (ISyncAuthenticatedClient)freshHook);
+        var later = GameDefinition.Create("Depois", "https://depois.example/", "");
+        freshHook.Edit = () =>
+        {
+            freshLibrary.Games.SaveGames([added]);
+            freshHook.Edit = () => freshLibrary.Games.SaveGames([.. freshLibrary.Games.LoadGames(), later]);
+        };
+        await SyncAsync(freshSync);
+        Assert.Equal(later.Id, Assert.Single(freshLibrary.Outbox.Load()).ResourceId);
+        Assert.Equal(2, freshLibrary.Games.LoadGames().Count);
+
         // The first sync of another user pushes its rows when a game is added and the server goes down.
         var ownBackend = new StubBackend();
         await ownBackend.InitializeAsync();
