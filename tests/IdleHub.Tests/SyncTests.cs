@@ -144,13 +144,24 @@ public sealed class SyncTests(StubBackend backend)
         await ownBackend.InitializeAsync();
         var device = new TestDevice(ownBackend.BaseUrl);
         await device.RegisterAsync(ownBackend, Password);
-        var (library, sync) = Open(device);
+        var hook = UpsertHook.Over(device.Auth);
+        var (library, sync) = Open(device, (ISyncAuthenticatedClient)hook);
 
         var statuses = new BlockingCollection<SyncStatusSnapshot>();
         await using var coordinator = new SyncCoordinator(
             _ => sync, userId => new JsonOutboxStore(new AppPathProvider(device.Root, userId)));
         coordinator.StatusChanged += (_, status) => statuses.Add(status);
+
+        // Started again while its first sync awaits the server, the new loop waits for the old one to stop.
+        using var entered = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        hook.Edit = () => { entered.Set(); release.Wait(); };
         coordinator.Start(device.Auth.CurrentUser!.Id);
+        Assert.True(entered.Wait(TimeSpan.FromSeconds(30)));
+        while (statuses.TryTake(out _)) { }
+        coordinator.Start(device.Auth.CurrentUser!.Id);
+        Assert.False(statuses.TryTake(out _, TimeSpan.FromSeconds(1)));
+        release.Set();
 
         var synced = WaitFor(statuses, SyncStatusKind.Synced);
         Assert.NotNull(synced.LastSuccessfulSyncUtc);

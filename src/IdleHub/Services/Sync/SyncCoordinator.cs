@@ -47,7 +47,14 @@ public sealed class SyncCoordinator : ISyncCoordinator
             var outbox = _outboxFactory(userId);
             var stopToken = _stopSource.Token;
             var requested = _syncRequested;
-            _loop = Task.Run(() => RunLoopAsync(service, outbox, requested, stopToken));
+            var previous = _loop;
+            _loop = Task.Run(async () =>
+            {
+                // A restarted loop begins once the cancelled one has stopped, so two syncs never overlap.
+                if (previous is not null)
+                    await previous.ConfigureAwait(false);
+                await RunLoopAsync(service, outbox, requested, stopToken).ConfigureAwait(false);
+            });
         }
     }
 
@@ -110,6 +117,8 @@ public sealed class SyncCoordinator : ISyncCoordinator
         try
         {
             result = await service.SyncOnceAsync(stopToken).ConfigureAwait(false);
+            // A sync that ends after a stop or restart leaves the status and last success alone.
+            stopToken.ThrowIfCancellationRequested();
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !stopToken.IsCancellationRequested)
         {
