@@ -181,8 +181,13 @@ public sealed partial class SettingsViewModel : ObservableObject
                 UseShellExecute = true,
             });
         }
-        catch
+        catch (Exception ex)
         {
+            System.Windows.MessageBox.Show(
+                $"Não foi possível abrir a pasta de dados.\n\n{ex.Message}",
+                "Pasta de dados",
+                System.Windows.MessageBoxButton.OK,
+                System.Windows.MessageBoxImage.Warning);
         }
     }
 
